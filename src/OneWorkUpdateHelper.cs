@@ -151,13 +151,13 @@ internal sealed class UpdateProgressForm : Form {
         timer.Stop();
         progress.Value = 95;
         detail.Text = "未能在预期时间内确认新版 OneWork 已启动。";
-        Button key = new Button {
+        Button close = new Button {
             Text = "关闭",
             Location = new Point(316, 145),
             Size = new Size(98, 25)
         };
-        key.Click += delegate { Close(); };
-        Controls.Add(key);
+        close.Click += delegate { Close(); };
+        Controls.Add(close);
         if (!string.IsNullOrWhiteSpace(manualInstallerUrl)) {
             Button manualInstaller = new Button {
                 Text = "打开完整安装包",
